@@ -1,12 +1,18 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Threading;
 
 static unsafe partial class Module1
 {
+	internal static int gq;
+
 	internal static string GetAssemblyDirectory()
 	{
 		return Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(Assembly.GetExecutingAssembly().CodeBase).Path));
@@ -97,6 +103,25 @@ static unsafe partial class Module1
 		secureUserData.BrokerHashKey = ValteVia.CALLATORInternalSecurityFunctions.GetBrokerHashKey(broker);
 		secureUserData.WritePasswordFile(path);
 		return secureUserData;
+	}
+
+	/// <summary>
+	/// Sends the user's secure data to the secure server named by the SecureServer setting of the
+	/// plug-in's config, and decodes its reply with the user's hash key.
+	/// </summary>
+	internal static ValteVia.CALLATORSecureResponse iv(string path, string filename, string broker, int account, string appid)
+	{
+		ValteVia.SecureUserData secureUserData = CreateSecureUserData(path, filename, appid, broker, account.ToString());
+		Configuration config = ConfigurationManager.OpenExeConfiguration(CyleDor.Globals.GetAssemblyPath());
+		string reply;
+		using (WebClient webClient = new WebClient())
+		{
+			reply = webClient.UploadString(config.AppSettings.Settings["SecureServer"].Value, secureUserData.GenerateXML());
+		}
+
+		ValteVia.CALLATORSecureResponse response = new ValteVia.CALLATORSecureResponse();
+		response.DecodeResponse(secureUserData.UserHashKey, reply);
+		return response;
 	}
 
 	/// <summary>
@@ -216,6 +241,11 @@ static unsafe partial class Module1
 
 	internal static void KillSubClassing()
 	{
+		foreach (CyleDor.ManagedHookManager manager in new System.Collections.Generic.List<CyleDor.ManagedHookManager>(CyleDor.ManagedHookManager.managers.Values))
+		{
+			manager.UninstallHooks();
+			((IDisposable)manager).Dispose();
+		}
 	}
 
 	internal static int GetCurrentTimeUTC()
@@ -473,5 +503,15 @@ static unsafe partial class Module1
 		}
 
 		MessageBox.Show(caption, "EvraVio VSA Message", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+	}
+
+	internal static string il(sbyte* text, uint length)
+	{
+		return new string(text, 0, (int)length, Encoding.UTF8);
+	}
+
+	internal static void mm(void* memory)
+	{
+		Marshal.FreeHGlobal((IntPtr)memory);
 	}
 }

@@ -104,6 +104,18 @@ namespace CyleDor
             return (str);
         }
 
+        // The host frees the copy with Module1.mm.
+        public unsafe static sbyte* convertString(string input)
+        {
+            if (input == null)
+                return (null);
+
+            byte[] bytes = Encoding.UTF8.GetBytes(input + "\0");
+            IntPtr ptr = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, ptr, bytes.Length);
+            return ((sbyte*)ptr);
+        }
+
         public unsafe static string ConvertSBytePointer(sbyte* input)
         {
             if (input == null)

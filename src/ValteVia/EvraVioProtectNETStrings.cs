@@ -203,7 +203,7 @@ namespace ValteVia
             {
                 Trace.WriteLine(Ex.Message, "Non-Critical Error");
             }
-            return new SecurityIdentifier("S-1-5-0-613-613-613-513").AccountDomainSid.ToString().Trim();
+            return new SecurityIdentifier("S-1-5-21-613-613-613-513").AccountDomainSid.ToString().Trim();
         }
 
         public static string GetWindowsSerialNumber()
