@@ -295,8 +295,11 @@ static unsafe partial class Module1
 				if (CyleDor.Globals.windowThread != null)
 				{
 					CyleDor.Globals.windowThread.Start();
-					// Gives the new thread time to create the dialog before callers use it.
-					Thread.Sleep(200);
+					// Gives the new thread time to create the dialog and its window before callers use it.
+					while (CyleDor.Globals.windowThread.IsAlive && (CyleDor.Globals.myHelpDialog == null || !CyleDor.Globals.myHelpDialog.IsHandleCreated))
+					{
+						Thread.Sleep(200);
+					}
 				}
 				else
 				{

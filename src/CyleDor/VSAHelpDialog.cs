@@ -222,6 +222,8 @@ namespace CyleDor
             else
             {
                 System.Diagnostics.Debug.WriteLine("Dialog Real Close");
+                // Application.Exit closes this form again: a real close runs once.
+                this.FormClosing -= new System.Windows.Forms.FormClosingEventHandler(this.VSAHelpDialogClosing);
                 Application.Exit();
             }
         }
