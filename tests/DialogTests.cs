@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Threading;
 using Xunit;
 
 namespace CyleDor.Tests
@@ -40,6 +41,22 @@ namespace CyleDor.Tests
             Assert.NotSame(first, Globals.myHelpDialog);
             Assert.True(DialogVisible());
             Module1.KillDialog();
+        }
+
+        [Fact]
+        public void DialogSavesItsPlaceWhenTheConfigHasNoneYet()
+        {
+            Configuration config = ConfigurationManager.OpenExeConfiguration(Globals.GetAssemblyPath());
+            config.AppSettings.Settings.Remove("DialogX");
+            config.AppSettings.Settings.Remove("DialogY");
+            config.Save();
+            ShowDialog("chart;SOS");
+            Thread dialogThread = Globals.windowThread;
+            Module1.KillDialog();
+            Assert.False(dialogThread.IsAlive);
+            KeyValueConfigurationCollection settings = ConfigurationManager.OpenExeConfiguration(Globals.GetAssemblyPath()).AppSettings.Settings;
+            Assert.NotNull(settings["DialogX"]);
+            Assert.NotNull(settings["DialogY"]);
         }
     }
 }

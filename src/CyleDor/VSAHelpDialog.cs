@@ -200,8 +200,10 @@ namespace CyleDor
             currentX = this.Location.X;
             currentY = this.Location.Y;
             System.Configuration.Configuration configNote = System.Configuration.ConfigurationManager.OpenExeConfiguration(myPath);
-            configNote.AppSettings.Settings["DialogX"].Value = Location.X.ToString();
-            configNote.AppSettings.Settings["DialogY"].Value = Location.Y.ToString();
+            configNote.AppSettings.Settings.Remove("DialogX");
+            configNote.AppSettings.Settings.Add("DialogX", Location.X.ToString());
+            configNote.AppSettings.Settings.Remove("DialogY");
+            configNote.AppSettings.Settings.Add("DialogY", Location.Y.ToString());
             configNote.Save(System.Configuration.ConfigurationSaveMode.Full);
         }
 
@@ -210,8 +212,10 @@ namespace CyleDor
             currentX = this.Location.X;
             currentY = this.Location.Y;
             System.Configuration.Configuration configNote = System.Configuration.ConfigurationManager.OpenExeConfiguration(myPath);
-            configNote.AppSettings.Settings["DialogX"].Value = Location.X.ToString();
-            configNote.AppSettings.Settings["DialogY"].Value = Location.Y.ToString();
+            configNote.AppSettings.Settings.Remove("DialogX");
+            configNote.AppSettings.Settings.Add("DialogX", Location.X.ToString());
+            configNote.AppSettings.Settings.Remove("DialogY");
+            configNote.AppSettings.Settings.Add("DialogY", Location.Y.ToString());
             configNote.Save(System.Configuration.ConfigurationSaveMode.Full);
             this.Hide();
             if (!trueDie)
