@@ -87,6 +87,14 @@ namespace CyleDor.Tests
         }
 
         [Fact]
+        public void SecureUserDataKeepsAPasswordWithMarkupCharacters()
+        {
+            WritePasswordFile("markup.pwd", "trader", "s<c&t");
+            Module1.CreateSecureUserData(folder, "markup.pwd", "CyleDor", "SomeBroker", "1234");
+            Assert.Equal("s<c&t", ReadPasswordFile("markup.pwd").PassWord);
+        }
+
+        [Fact]
         public void RunSecurityReturnsTheServersRefusalAndWritesTheHashKeysBack()
         {
             WritePasswordFile("user.pwd", "trader", "secret");

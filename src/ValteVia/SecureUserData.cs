@@ -164,7 +164,7 @@ namespace ValteVia
             foreach (System.Reflection.PropertyInfo property in typeof(SecureUserData).GetProperties())
             {
                 string value = (string)property.GetValue(this, null);
-                xml += "\t<" + property.Name + ">" + value + "</" + property.Name + ">\n";
+                xml += "\t<" + property.Name + ">" + System.Security.SecurityElement.Escape(value) + "</" + property.Name + ">\n";
             }
             xml += "</UserInfo>\n";
             return (xml.Trim(new char[] { '\n', '\r', '\0' }));
