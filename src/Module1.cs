@@ -352,9 +352,12 @@ static unsafe partial class Module1
 			}
 			else
 			{
-				// Creates the thread on first use, then retries the show.
+				// Creates the thread on first use, then retries the show once its dialog exists.
 				StartDialog();
-				ShowDialog(hWnd, url);
+				if (CyleDor.Globals.myHelpDialog != null)
+				{
+					ShowDialog(hWnd, url);
+				}
 			}
 		}
 		catch (Exception ex)
