@@ -18,6 +18,7 @@ namespace interop
             if (_ptr != null)
             {
                 Module1.mm((void*)_ptr);
+                _ptr = null;
             }
         }
 
