@@ -336,6 +336,7 @@ namespace CyleDor
                         appExcept = e;
                         string debugmessage;
                         debugmessage = "DialogBoxThread: " + appExcept.Message + ", " + appExcept.StackTrace;
+                        DebugMessage(debugmessage);
                     }
             }
             finally
