@@ -18,7 +18,7 @@ namespace CyleDor.Example
         static string FromPlugin(sbyte* text)
         {
             string result = Globals.ConvertSBytePointer(text);
-            Module1.mm(text);
+            Module1.FreeMemory(text);
             return result;
         }
 

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 static unsafe partial class Module1
 {
-	internal static int gq;
+	internal static int tsID;
 
 	internal static string GetAssemblyDirectory()
 	{
@@ -477,14 +477,14 @@ static unsafe partial class Module1
 
 	internal static int TS_GetID()
 	{
-		int result = gq;
-		gq++;
+		int result = tsID;
+		tsID++;
 		return result;
 	}
 
 	internal static unsafe void TS_MessageBox(sbyte* mes)
 	{
-		string caption;
+		string text;
 		if (mes != null)
 		{
 			// Scans to the terminating zero byte to find the length. An empty string gives a
@@ -500,23 +500,23 @@ static unsafe partial class Module1
 			}
 
 			uint length = (uint)(end - mes);
-			caption = il(mes, length);
+			text = StringFromUtf8(mes, length);
 		}
 		else
 		{
 			// A null pointer shows a box with no message text.
-			caption = null;
+			text = null;
 		}
 
-		MessageBox.Show(caption, "EvraVio VSA Message", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+		MessageBox.Show(text, "EvraVio VSA Message", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 	}
 
-	internal static string il(sbyte* text, uint length)
+	internal static string StringFromUtf8(sbyte* text, uint length)
 	{
 		return new string(text, 0, (int)length, Encoding.UTF8);
 	}
 
-	internal static void mm(void* memory)
+	internal static void FreeMemory(void* memory)
 	{
 		Marshal.FreeHGlobal((IntPtr)memory);
 	}

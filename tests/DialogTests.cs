@@ -10,7 +10,7 @@ namespace CyleDor.Tests
         {
             sbyte* url = Globals.convertString(page);
             Module1.ShowDialog(0, url);
-            Module1.mm(url);
+            Module1.FreeMemory(url);
         }
 
         private static bool DialogVisible()

@@ -65,7 +65,7 @@ namespace CyleDor.Tests
             Assert.InRange(Module1.GetCurrentTimeUTC(), expected - 1, expected + 1);
             sbyte* text = Module1.GetCurrentUTCStr();
             string utc = Globals.ConvertSBytePointer(text);
-            Module1.mm(text);
+            Module1.FreeMemory(text);
             DateTime parsed = DateTime.ParseExact(utc, "yyyy'-'MM'-'dd HH':'mm':'ss':'fff' Z'", CultureInfo.InvariantCulture);
             Assert.InRange((DateTime.UtcNow - parsed).TotalSeconds, 0, 2);
         }
@@ -88,7 +88,7 @@ namespace CyleDor.Tests
             timer.Start();
             sbyte* message = Globals.convertString("Licence refused");
             Module1.TS_MessageBox(message);
-            Module1.mm(message);
+            Module1.FreeMemory(message);
             timer.Dispose();
             Assert.Equal("Licence refused", shown);
         }

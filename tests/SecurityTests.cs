@@ -54,10 +54,10 @@ namespace CyleDor.Tests
             sbyte* appid = Globals.convertString("CyleDor");
             Globals.SecurityResponse = null;
             int code = Module1.RunSecurity(path, file, broker, 1234, appid);
-            Module1.mm(path);
-            Module1.mm(file);
-            Module1.mm(broker);
-            Module1.mm(appid);
+            Module1.FreeMemory(path);
+            Module1.FreeMemory(file);
+            Module1.FreeMemory(broker);
+            Module1.FreeMemory(appid);
             return code;
         }
 
@@ -65,7 +65,7 @@ namespace CyleDor.Tests
         {
             sbyte* message = Module1.SecurityMessage();
             string text = Globals.ConvertSBytePointer(message);
-            Module1.mm(message);
+            Module1.FreeMemory(message);
             return text;
         }
 

@@ -104,7 +104,7 @@ namespace CyleDor
             return (str);
         }
 
-        // The host frees the copy with Module1.mm.
+        // The host frees the copy with Module1.FreeMemory.
         public unsafe static sbyte* convertString(string input)
         {
             if (input == null)
