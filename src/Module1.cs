@@ -187,13 +187,13 @@ static unsafe partial class Module1
 	/// </summary>
 	internal static unsafe int SubclassWindow(int hWnd, int* res)
 	{
-		int num = -1;
+		int reference = -1;
 		*res = -1;
 		try
 		{
 			CyleDor.ManagedHookManager managedHookManager = new CyleDor.ManagedHookManager(hWnd);
-			num = managedHookManager.GetUnManagedRef();
-			if (num < 1)
+			reference = managedHookManager.GetUnManagedRef();
+			if (reference < 1)
 			{
 				return -2;
 			}
@@ -203,28 +203,28 @@ static unsafe partial class Module1
 				return -3;
 			}
 
-			*res = num;
+			*res = reference;
 		}
 		catch (SystemException ex)
 		{
 			CyleDor.Globals.DebugMessage("SubClassWindow: " + ex.Message + ", " + ex.StackTrace);
 		}
 
-		return num;
+		return reference;
 	}
 
 	internal static int UnsubclassWindow(int handle)
 	{
 		try
 		{
-			CyleDor.ManagedHookManager byRef = CyleDor.ManagedHookManager.GetByRef(handle);
-			if (byRef == null)
+			CyleDor.ManagedHookManager manager = CyleDor.ManagedHookManager.GetByRef(handle);
+			if (manager == null)
 			{
 				return -1;
 			}
 
-			byRef.UninstallHooks();
-			((IDisposable)byRef).Dispose();
+			manager.UninstallHooks();
+			((IDisposable)manager).Dispose();
 			// Queues a shutdown and then pumps the dispatcher, so work already queued on this
 			// thread runs before Run returns.
 			Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
@@ -250,8 +250,8 @@ static unsafe partial class Module1
 
 	internal static int GetCurrentTimeUTC()
 	{
-		DateTime value = new DateTime(1970, 1, 1, 0, 0, 0);
-		TimeSpan timeSpan = DateTime.UtcNow - value;
+		DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
+		TimeSpan timeSpan = DateTime.UtcNow - epoch;
 		// Seconds since the Unix epoch, truncated to int. This overflows once the count passes
 		// int.MaxValue.
 		return (int)timeSpan.TotalSeconds;
@@ -327,8 +327,8 @@ static unsafe partial class Module1
 				// second field throws and is logged.
 				if (text.Contains(";") == flag)
 				{
-					string[] array = text.Split(';');
-					if (!array[1].Contains("SOS") && !array[1].Contains("SOW"))
+					string[] fields = text.Split(';');
+					if (!fields[1].Contains("SOS") && !fields[1].Contains("SOW"))
 					{
 						CyleDor.Globals.DebugMessage("Show -> http://www.evravio.example/plugin/Inds1/none.htm");
 						CyleDor.Globals.myHelpDialog.ShowDisplay();
@@ -336,18 +336,18 @@ static unsafe partial class Module1
 					}
 					else
 					{
-						CyleDor.Globals.DebugMessage("Show -> " + "http://www.evravio.example/plugin/Inds1/" + array[1] + ".htm");
+						CyleDor.Globals.DebugMessage("Show -> " + "http://www.evravio.example/plugin/Inds1/" + fields[1] + ".htm");
 						CyleDor.Globals.myHelpDialog.ShowDisplay();
-						CyleDor.Globals.myHelpDialog.SetNavigation("http://www.evravio.example/plugin/Inds1/" + array[1] + ".htm");
+						CyleDor.Globals.myHelpDialog.SetNavigation("http://www.evravio.example/plugin/Inds1/" + fields[1] + ".htm");
 					}
 				}
 				else
 				{
 					// Without a ';', the whole string is used as the page name.
-					string text2 = "http://www.evravio.example/plugin/Inds1/" + text + ".htm";
-					CyleDor.Globals.DebugMessage("Show -> " + text2);
+					string page = "http://www.evravio.example/plugin/Inds1/" + text + ".htm";
+					CyleDor.Globals.DebugMessage("Show -> " + page);
 					CyleDor.Globals.myHelpDialog.ShowDisplay();
-					CyleDor.Globals.myHelpDialog.SetNavigation(text2);
+					CyleDor.Globals.myHelpDialog.SetNavigation(page);
 				}
 			}
 			else
