@@ -26,47 +26,31 @@ static unsafe partial class Module1
 	/// </summary>
 	internal static double ForceFloatRange(double a_lfDbl)
 	{
-		double result;
 		if (a_lfDbl > 0.0)
 		{
-			double num;
 			// Positive infinity also lands here and is capped at the float maximum.
-			if (!(a_lfDbl < 3.4028234663852886E+38))
+			if (a_lfDbl >= float.MaxValue)
 			{
-				num = 3.4028234663852886E+38;
+				a_lfDbl = float.MaxValue;
 			}
-			else if (!(a_lfDbl > 1.1754943508222875E-38))
+			else if (a_lfDbl <= 1.1754943508222875E-38)
 			{
-				num = 1.1754943508222875E-38;
+				a_lfDbl = 1.1754943508222875E-38;
 			}
-			else
-			{
-				num = a_lfDbl;
-			}
-
-			a_lfDbl = num;
 		}
 		else if (a_lfDbl < 0.0)
 		{
-			double num2;
-			if (!(a_lfDbl > -3.4028234663852886E+38))
+			if (a_lfDbl <= -float.MaxValue)
 			{
-				num2 = -3.4028234663852886E+38;
+				a_lfDbl = -float.MaxValue;
 			}
-			else if (!(a_lfDbl < -1.1754943508222875E-38))
+			else if (a_lfDbl >= -1.1754943508222875E-38)
 			{
-				num2 = -1.1754943508222875E-38;
+				a_lfDbl = -1.1754943508222875E-38;
 			}
-			else
-			{
-				num2 = a_lfDbl;
-			}
-
-			a_lfDbl = num2;
 		}
 
-		result = a_lfDbl;
-		return result;
+		return a_lfDbl;
 	}
 
 	internal static ValteVia.SecureUserData CreateSecureUserData(string path, string passwordfile, string appname, string broker, string accountnumber)
@@ -259,9 +243,8 @@ static unsafe partial class Module1
 
 	internal static unsafe sbyte* GetCurrentUTCStr()
 	{
-		DateTime now = DateTime.UtcNow;
 		// Milliseconds follow a colon rather than a dot, and the string ends in " Z".
-		return CyleDor.Globals.convertString(now.ToString("yyyy'-'MM'-'dd HH':'mm':'ss':'fff' Z'"));
+		return CyleDor.Globals.convertString(DateTime.UtcNow.ToString("yyyy'-'MM'-'dd HH':'mm':'ss':'fff' Z'"));
 	}
 
 	internal static int IsDialogRunning()
@@ -271,15 +254,14 @@ static unsafe partial class Module1
 			return -1;
 		}
 
-		int num = 1;
 		// Any state other than Running, including a thread that is sleeping or waiting, reports
 		// -1, the same as having no thread.
 		if (CyleDor.Globals.windowThread.ThreadState != ThreadState.Running)
 		{
-			num = -num;
+			return -1;
 		}
 
-		return num;
+		return 1;
 	}
 
 	internal static void StartDialog()
@@ -315,7 +297,6 @@ static unsafe partial class Module1
 
 	internal static unsafe void ShowDialog(int hWnd, sbyte* url)
 	{
-		bool flag = true;
 		CyleDor.Globals.DebugMessage("Show Dialog");
 		try
 		{
@@ -325,7 +306,7 @@ static unsafe partial class Module1
 				// With a ';', only the second field names the page. Only names containing SOS or
 				// SOW get their own page; every other name gets the fallback page. Input with no
 				// second field throws and is logged.
-				if (text.Contains(";") == flag)
+				if (text.Contains(";"))
 				{
 					string[] fields = text.Split(';');
 					if (!fields[1].Contains("SOS") && !fields[1].Contains("SOW"))
@@ -438,9 +419,7 @@ static unsafe partial class Module1
 	internal static int GetUniqueID()
 	{
 		// Hands out the current value and then advances, so the first ID is the starting value.
-		int result = CyleDor.Globals.ID;
-		CyleDor.Globals.ID++;
-		return result;
+		return CyleDor.Globals.ID++;
 	}
 
 	internal static int SignFilter(int sign)
@@ -454,32 +433,25 @@ static unsafe partial class Module1
 	/// </summary>
 	internal static int CalcVolumeColor(double vol0, double vol1, double vol2, double close0, double close1)
 	{
-		int result;
 		if (vol0 < vol1 && vol0 < vol2)
 		{
-			result = 1;
+			return 1;
 		}
 		else if (close0 < close1)
 		{
-			result = 2;
+			return 2;
 		}
 		else if (close0 > close1)
 		{
-			result = 3;
-		}
-		else
-		{
-			result = 4;
+			return 3;
 		}
 
-		return result;
+		return 4;
 	}
 
 	internal static int TS_GetID()
 	{
-		int result = tsID;
-		tsID++;
-		return result;
+		return tsID++;
 	}
 
 	internal static unsafe void TS_MessageBox(sbyte* mes)
@@ -499,8 +471,7 @@ static unsafe partial class Module1
 				while (*end != 0);
 			}
 
-			uint length = (uint)(end - mes);
-			text = StringFromUtf8(mes, length);
+			text = StringFromUtf8(mes, (uint)(end - mes));
 		}
 		else
 		{
