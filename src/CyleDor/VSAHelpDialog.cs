@@ -30,8 +30,8 @@ namespace CyleDor
                     myPath = DialogPath;
                     System.Diagnostics.Debug.WriteLine("Dialog: " + DialogPath);
                     System.Configuration.Configuration configNote = System.Configuration.ConfigurationManager.OpenExeConfiguration(myPath);
-                    currentX = int.Parse(configNote.AppSettings.Settings["DialogX"].Value.ToString());
-                    currentY = int.Parse(configNote.AppSettings.Settings["DialogY"].Value.ToString());
+                    currentX = int.Parse(configNote.AppSettings.Settings["DialogX"].Value);
+                    currentY = int.Parse(configNote.AppSettings.Settings["DialogY"].Value);
                 }
                 catch (System.SystemException ex)
                 {

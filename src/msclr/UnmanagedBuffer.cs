@@ -17,7 +17,7 @@ namespace interop
         {
             if (_ptr != null)
             {
-                Module1.FreeMemory((void*)_ptr);
+                Module1.FreeMemory(_ptr);
                 _ptr = null;
             }
         }
